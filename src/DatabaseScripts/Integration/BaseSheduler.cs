@@ -31,6 +31,8 @@ namespace DataExchange.Sheduler
             timerNextPass = new Timer(timerCallback, null, 0, interval);
             ThreadStart ts = new ThreadStart(ShedulerThread);
             workThread = new Thread(ts);
+            // a pass that Dispose interrupts must not keep the process alive
+            workThread.IsBackground = true;
             workThread.Start();
         }
 

@@ -11,20 +11,16 @@ namespace DataExchange.Sheduler
         static readonly object syncObjInstance = new object();
         static DataExchangeSheduler instance;
 
-        readonly Int32 taskScheduleMinSleepTime;
-        readonly Int32 taskScheduleMaxSleepTime;
-        readonly Int32 taskScheduleMaxWaitingTime;
-        readonly Int32 taskSyncObjTimeout;
-        readonly Int32 maxRunningTasksCount;
+        // set before the base constructor starts the first pass
+        readonly Int32 taskScheduleMinSleepTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMinSleepTime", 1000);
+        readonly Int32 taskScheduleMaxSleepTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMaxSleepTime", 300000);
+        readonly Int32 taskScheduleMaxWaitingTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMaxWaitingTime", 3600) * 1000;
+        readonly Int32 taskSyncObjTimeout = SettingsParser.GetAppSetting<Int32>("DETaskSyncObjectTimeout", 10000);
+        readonly Int32 maxRunningTasksCount = SettingsParser.GetAppSetting<Int32>("DEMaxRunningTasksCount", 0);
 
         protected DataExchangeSheduler()
             : base(SettingsParser.GetAppSetting<Int32>("DEShedulerInterval", 10) * 1000)
         {
-            taskScheduleMinSleepTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMinSleepTime", 1000);
-            taskScheduleMaxSleepTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMaxSleepTime", 300000);
-            taskScheduleMaxWaitingTime = SettingsParser.GetAppSetting<Int32>("DETaskScheduleMaxWaitingTime", 3600) * 1000;
-            taskSyncObjTimeout = SettingsParser.GetAppSetting<Int32>("DETaskSyncObjectTimeout", 10000);
-            maxRunningTasksCount = SettingsParser.GetAppSetting<Int32>("DEMaxRunningTasksCount", 0);
         }
         protected override void DoRealWork()
         {

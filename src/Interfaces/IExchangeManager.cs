@@ -1,0 +1,9 @@
+using System;
+
+namespace DataExchange.Interfaces
+{
+    public interface IExchangeManager
+    {
+        void UpdateTransportInformation(Boolean throwOnError);
+    }
+}
