@@ -1,8 +1,10 @@
 using System;
+using System.Threading;
 
 using Xunit;
 
 using DataExchange.Sheduler;
+using DataExchange.Types;
 using static DataExchange.Tests.TestDatabase;
 
 namespace DataExchange.Tests
@@ -34,6 +36,17 @@ namespace DataExchange.Tests
                 Sql("CREATE TABLE DEChangesHistoryArchive (ID INT, TableName NVARCHAR(128), RowID INT, Committed BIT)");
                 Assert.True(WaitFor(() => Count("DEChangesHistory") == 0));
             }
+        }
+
+        [Fact]
+        public void HistoryMovingRefusedInTheSilentModeDoesNotRunLater()
+        {
+            typeof(DataExchangeService).GetProperty("IsSilentMode").SetValue(Create(), true);
+            Assert.Throws<Exception>(() => HistoryMovingScheduler.GetInstance());
+            Thread.Sleep(500);
+            Sql("INSERT INTO DEChangesHistory VALUES (1, 'Items', 10, 1)");
+            Thread.Sleep(2500);
+            Assert.Equal(1, Count("DEChangesHistory"));
         }
 
         [Fact]

@@ -15,7 +15,11 @@ namespace DataExchange.Sheduler
         {
             IDataExchangeService serviceObject = DataExchangeService;
             if (serviceObject != null && serviceObject.IsSilentMode)
+            {
+                // the base has already started the timer and the thread
+                base.Dispose();
                 throw new Exception("Unable to start DE CrossRefs Cleanup Scheduler in the silent mode!");
+            }
         }
 
         protected override void DoRealWork()

@@ -20,7 +20,11 @@ namespace DataExchange.Sheduler
         {
             IDataExchangeService serviceObject = DataExchangeService;
             if (serviceObject != null && serviceObject.IsSilentMode)
+            {
+                // the base has already started the timer and the thread
+                base.Dispose();
                 throw new Exception("Unable to start DE PacketsSheduler in the silent mode!");
+            }
         }
 
         protected override void DoRealWork()
