@@ -27,10 +27,8 @@ namespace DataExchange.Sheduler
             interval = timerInterval;
             start = DateTime.UtcNow;
             eventNextPass = new ManualResetEvent(false);
-            TimerCallback timerCallback = new TimerCallback(timerNextPass_Elapsed);
-            timerNextPass = new Timer(timerCallback, null, 0, interval);
-            ThreadStart ts = new ThreadStart(ShedulerThread);
-            workThread = new Thread(ts);
+            timerNextPass = new Timer(new TimerCallback(timerNextPass_Elapsed), null, 0, interval);
+            workThread = new Thread(new ThreadStart(ShedulerThread));
             // a pass that Dispose interrupts must not keep the process alive
             workThread.IsBackground = true;
             workThread.Start();
