@@ -129,7 +129,7 @@ namespace DataExchange.Sheduler
                             // run them
                             if (!silentMode && sortedTaskList != null)
                             {
-                                int maxrtasks = Int32.MaxValue;
+                                int minRunningTaskCount = Int32.MaxValue;
                                 foreach (ITask itask in sortedTaskList)
                                 {
                                     int runningTaskCount = 0;
@@ -176,13 +176,13 @@ namespace DataExchange.Sheduler
                                     // prepare for next pass (try to slow down the tasks starting process
                                     // if the number of simultaneously running tasks does not increase)
                                     int timeoutMilliseconds = taskScheduleMinSleepTime;
-                                    if (maxrtasks < runningTaskCount)
+                                    if (minRunningTaskCount < runningTaskCount)
                                     {
-                                        timeoutMilliseconds = timeoutMilliseconds * (runningTaskCount - maxrtasks);
+                                        timeoutMilliseconds = timeoutMilliseconds * (runningTaskCount - minRunningTaskCount);
                                     }
                                     else
                                     {
-                                        maxrtasks = runningTaskCount;
+                                        minRunningTaskCount = runningTaskCount;
                                     }
                                     if (timeoutMilliseconds > taskScheduleMaxSleepTime)
                                     {
